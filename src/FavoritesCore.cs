@@ -39,7 +39,7 @@ public static class FavoritesCore {
             // A throwing UTF-8 decoder makes a malformed download fail instead of being parsed
             // with replacement characters.
             client.Encoding = new UTF8Encoding(false, true);
-            json = client.DownloadString(ManifestUrl);
+            json = client.DownloadString(Environment.GetEnvironmentVariable("SYNETRA_MANIFEST_URL") ?? ManifestUrl);
         }
         SynetraManifest manifest = new JavaScriptSerializer().Deserialize<SynetraManifest>(json);
         ValidateManifest(manifest);

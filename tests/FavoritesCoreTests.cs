@@ -1,7 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Text;
+using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using Xunit;
 
@@ -128,5 +130,29 @@ public sealed class FavoritesCoreTests : IDisposable {
         Account("1000", null);
         Directory.CreateDirectory(Path.Combine(root, "userdata", "12a"));
         Assert.Equal(new[] { "1000", "900" }, FavoritesCore.GetAccounts(root));
+    }
+
+    [Fact]
+    public void DownloadManifestReadsListFromSettingAddress() {
+        int port = new Random().Next(20000, 60000);
+        string url = "http://127.0.0.1:" + port + "/api/steam-favorites/";
+        using (HttpListener listener = new HttpListener()) {
+            listener.Prefixes.Add(url);
+            listener.Start();
+            Environment.SetEnvironmentVariable("SYNETRA_MANIFEST_URL", url);
+            try {
+                Task.Run(() => Serve(listener, Islands));
+                Assert.Equal(new[] { "Island", "Ragnarok" }, FavoritesCore.DownloadManifest().clusters.Select(cluster => cluster.name));
+                Task.Run(() => Serve(listener, Islands.Replace("10.0.0.3", "10.0.0.300")));
+                Assert.Throws<InvalidDataException>(() => FavoritesCore.DownloadManifest());
+            } finally { Environment.SetEnvironmentVariable("SYNETRA_MANIFEST_URL", null); }
+        }
+    }
+
+    private static void Serve(HttpListener listener, string json) {
+        HttpListenerContext context = listener.GetContext();
+        byte[] bytes = Encoding.UTF8.GetBytes(json);
+        context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+        context.Response.Close();
     }
 }
