@@ -25,7 +25,7 @@ public sealed class FavoritesCoreTests : IDisposable {
         return path;
     }
 
-    private int Add(string choice, bool dryRun) { return FavoritesCore.AddFavorites(Parse(Islands), choice, root, "42", dryRun, true); }
+    private int Add(string choice, bool dryRun, string account = "42") { return FavoritesCore.AddFavorites(Parse(Islands), choice, root, account, dryRun, true); }
 
     [Fact]
     public void AddingOneClusterKeepsOldEntriesSkipsPresentAddressAndBacksUp() {
@@ -88,9 +88,9 @@ public sealed class FavoritesCoreTests : IDisposable {
         Account("42", null);
         Directory.CreateDirectory(Path.Combine(root, "userdata", "43"));
         Assert.Throws<InvalidOperationException>(() => Add("Valguero", false));
-        Assert.Throws<InvalidOperationException>(() => FavoritesCore.AddFavorites(Parse(Islands), "Island", root, "", false, true));
-        Assert.Throws<InvalidOperationException>(() => FavoritesCore.AddFavorites(Parse(Islands), "Island", root, "4x", false, true));
-        Assert.Throws<DirectoryNotFoundException>(() => FavoritesCore.AddFavorites(Parse(Islands), "Island", root, "43", false, true));
+        Assert.Throws<InvalidOperationException>(() => Add("Island", false, ""));
+        Assert.Throws<InvalidOperationException>(() => Add("Island", false, "4x"));
+        Assert.Throws<DirectoryNotFoundException>(() => Add("Island", false, "43"));
     }
 
     [Theory]
